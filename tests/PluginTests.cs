@@ -137,11 +137,17 @@ public class PluginTests : IDisposable
 		Assert.True(Settings(Start()).PBase.EitaAlways);
 	}
 
+	// Writes a settings file with auto-start on and the given program.
+	private static void AutoStart(string program)
+	{
+		File.WriteAllText(SettingFile, "<Settings_Eita><EitaAutoStart>true</EitaAutoStart><EitaPathName>"
+			+ program + "</EitaPathName></Settings_Eita>");
+	}
+
 	[Fact]
 	public void AutoStartStartsTheSpeechProgramOnlyWhenNoWindowIsOpen()
 	{
-		File.WriteAllText(SettingFile, "<Settings_Eita><EitaAutoStart>true</EitaAutoStart><EitaPathName>"
-			+ Path.Combine(Folder, "..", "stubs", "speech", "JspVReader") + "</EitaPathName></Settings_Eita>");
+		AutoStart(Path.Combine(Folder, "..", "stubs", "speech", "JspVReader"));
 		Start();
 		for (int i = 0; i < 100 && !File.Exists(Path.Combine(WindowFolder, "詠太11")); i++)
 			Thread.Sleep(50);
@@ -151,8 +157,7 @@ public class PluginTests : IDisposable
 		File.Delete(Path.Combine(WindowFolder, "詠太11"));
 
 		// A program that cannot be started would throw: with a window open nothing is started.
-		File.WriteAllText(SettingFile, "<Settings_Eita><EitaAutoStart>true</EitaAutoStart><EitaPathName>"
-			+ Path.Combine(WindowFolder, "missing") + "</EitaPathName></Settings_Eita>");
+		AutoStart(Path.Combine(WindowFolder, "missing"));
 		Open("詠太8");
 		Start();
 		Assert.Equal("", Talk("e)あ"));

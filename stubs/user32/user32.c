@@ -55,6 +55,7 @@ static const char *voices[3][5] = {
 /* Handles are ((title index + 1) << 16) | part, where a part is MAIN ... DLG or a dialog item's id. */
 static int TitleOf(intptr_t handle) { return (int)(handle >> 16) - 1; }
 static int PartOf(intptr_t handle) { return (int)(handle & 0xFFFF); }
+static intptr_t Handle(int title, int part) { return (intptr_t)(title + 1) << 16 | part; }
 static int Family(int title) { return title + 1 < 9 ? 0 : title + 1 < 11 ? 1 : 2; }
 static int VoiceCount(int title) { return Family(title) == 2 ? 5 : 4; }
 
@@ -128,23 +129,22 @@ intptr_t FindWindow(const uint16_t *className, const uint16_t *windowName)
 			w->tone = 1;
 		}
 		w->open = open;
-		return open ? (intptr_t)(title + 1) << 16 | MAIN : 0;
+		return open ? Handle(title, MAIN) : 0;
 	}
 	return 0;
 }
 
 int32_t EnumChildWindows(intptr_t parent, EnumProc proc, intptr_t parameter)
 {
-	int part = PartOf(parent);
-	intptr_t base = parent & ~(intptr_t)0xFFFF;
+	int part = PartOf(parent), title = TitleOf(parent);
 	if (!Find(parent))
 		return 0;
-	if (part == MAIN && TitleOf(parent) != 4)
-		proc(base | AFX, parameter);
+	if (part == MAIN && title != 4)
+		proc(Handle(title, AFX), parameter);
 	else if (part == MAIN || part == AFX)
 	{
-		if (proc(base | EDIT, parameter))
-			proc(base | DLG, parameter);
+		if (proc(Handle(title, EDIT), parameter))
+			proc(Handle(title, DLG), parameter);
 	}
 	return 1;
 }
@@ -165,7 +165,7 @@ intptr_t GetDlgItem(intptr_t dialog, int32_t id)
 	for (size_t i = 0; i < sizeof items / sizeof items[0]; i++)
 	{
 		if (items[i] == id)
-			return (dialog & ~(intptr_t)0xFFFF) | id;
+			return Handle(TitleOf(dialog), id);
 	}
 	return 0;
 }
@@ -224,7 +224,7 @@ intptr_t SendMessage(intptr_t window, uint32_t message, intptr_t wParam, intptr_
 		w->combo = wp;
 		return wp;
 	case WM_COMMAND:
-		if (part == DLG && wp == (CBN_SELCHANGE << 16 | SPEAKER) && lp == (int32_t)((window & ~(intptr_t)0xFFFF) | SPEAKER))
+		if (part == DLG && wp == (CBN_SELCHANGE << 16 | SPEAKER) && lp == (int32_t)Handle(title, SPEAKER))
 			w->voice = w->combo;
 		return 0;
 	case TBM_GETPOS:
