@@ -156,11 +156,24 @@ public class PluginTests : IDisposable
 		_Form.Close();
 		File.Delete(Path.Combine(WindowFolder, "詠太11"));
 
-		// A program that cannot be started would throw: with a window open nothing is started.
-		AutoStart(Path.Combine(WindowFolder, "missing"));
+		// With a window open nothing is started.
 		Open("詠太8");
 		Start();
-		Assert.Equal("", Talk("e)あ"));
+		Thread.Sleep(1000);
+		Assert.False(File.Exists(Path.Combine(WindowFolder, "詠太11")));
+		_Form.Close();
+		File.Delete(Path.Combine(WindowFolder, "詠太8"));
+
+		// A path that is missing or empty leaves the plug-in begun without the program.
+		foreach (string program in new[] { Path.Combine(WindowFolder, "missing"), "" })
+		{
+			AutoStart(program);
+			Start();
+			Open("詠太8");
+			Assert.Equal("", Talk("e)あ"));
+			_Form.Close();
+			File.Delete(Path.Combine(WindowFolder, "詠太8"));
+		}
 	}
 
 	[Theory]
